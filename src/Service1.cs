@@ -615,6 +615,10 @@ namespace IxleZa
             byte[] buffer = new byte[1024];
             int bytesRead;
 
+            // Accolades ouvertes hors des chaînes : le message JSON est complet quand elles sont toutes refermées
+            int depth = 0;
+            bool inString = false, escape = false;
+
             do
             {
                 bytesRead = await server.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
@@ -622,7 +626,28 @@ namespace IxleZa
                 {
                     messageBuffer.AddRange(buffer.Take(bytesRead));
                 }
-            } while (bytesRead == buffer.Length && !cancellationToken.IsCancellationRequested);
+
+                foreach (byte b in buffer.Take(bytesRead))
+                {
+                    if (escape)
+                    {
+                        escape = false;
+                    }
+                    else if (inString)
+                    {
+                        escape = b == '\\';
+                        inString = b != '"';
+                    }
+                    else if (b == '"')
+                    {
+                        inString = true;
+                    }
+                    else if (b == '{' || b == '}')
+                    {
+                        depth += b == '{' ? 1 : -1;
+                    }
+                }
+            } while (bytesRead > 0 && depth > 0 && !cancellationToken.IsCancellationRequested);
 
             if (messageBuffer.Count == 0)
             {

@@ -67,6 +67,23 @@ namespace Tests
                 Assert.Equal(2, int.Parse(action));
                 Assert.True(read.TryGetValueAsString("Pad", out string readPad));
                 Assert.Equal(pad, readPad);
+
+                // Message reçu en deux morceaux
+                Task<Md_Message_Dictionnary> reading = new TestService().ReadMessageFromPipeAsync(server, CancellationToken.None);
+                client.Write(message, 0, 10);
+                client.Flush();
+                await Task.Delay(200);
+                client.Write(message, 10, message.Length - 10);
+                client.Flush();
+                Assert.Equal(pad, (await reading)["Pad"]);
+
+                // Message de 1024 octets exactement, accolade et guillemet dans une chaîne : rien d'autre n'arrive
+                message = Encoding.UTF8.GetBytes("{\"Key\":\"a{\\\"\",\"Pad\":\"" + pad.Substring(0, 1001) + "\"}");
+                client.Write(message, 0, message.Length);
+                client.Flush();
+                reading = new TestService().ReadMessageFromPipeAsync(server, CancellationToken.None);
+                Assert.Same(reading, await Task.WhenAny(reading, Task.Delay(5000)));
+                Assert.Equal("a{\"", reading.Result["Key"]);
             }
         }
 
