@@ -375,7 +375,7 @@ namespace IxleZa
             // En cas de connexion avec un client pipe, on écrit le résultat
             if (server != null)
             {
-                await WriteMessageFromPipeAsync(responseDictionary, server, cancellationToken);
+                await WriteMessageToPipeAsync(responseDictionary, server, cancellationToken);
             }
 
 
@@ -467,7 +467,7 @@ namespace IxleZa
             // En cas de connexion avec un client pipe, on écrit le résultat
             if (server != null)
             {
-                await WriteMessageFromPipeAsync(responseDictionary, server, cancellationToken);
+                await WriteMessageToPipeAsync(responseDictionary, server, cancellationToken);
             }
 
 
@@ -660,7 +660,7 @@ namespace IxleZa
         }
 
         // Ecriture dans le canal pipe
-        public async Task WriteMessageFromPipeAsync(Md_Dictionnary dictionnary, NamedPipeServerStream server, CancellationToken cancellationToken)
+        public async Task WriteMessageToPipeAsync(Md_Dictionnary dictionnary, NamedPipeServerStream server, CancellationToken cancellationToken)
         {
             // Convertir ResponseData en JSON
             string responseDataJson = JsonConvert.SerializeObject(dictionnary);
@@ -759,14 +759,14 @@ namespace IxleZa
                                                                     }
 
                                                                     // On répond dans tous les cas : on veux connaitre le SoftwareUse
-                                                                    await WriteMessageFromPipeAsync(_authorization.AuthDictionnary, server, cancellationToken);
+                                                                    await WriteMessageToPipeAsync(_authorization.AuthDictionnary, server, cancellationToken);
                                                                 }
                                                                 else
                                                                 {
                                                                     // L'accès est refusé > on recommence la demande d'accès
                                                                     str = "AskAuth";
                                                                     responseDictionnary.Add("GetToSend", str);
-                                                                    await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                                    await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                                 }
 
                                                             }
@@ -777,7 +777,7 @@ namespace IxleZa
 
                                                             str = "AskAuth";
                                                             responseDictionnary.Add("GetToSend", str);
-                                                            await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                            await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                         }
                                                     }
                                                     else
@@ -785,7 +785,7 @@ namespace IxleZa
                                                         // pour quel soft?
                                                         str = "AskAuth";
                                                         responseDictionnary.Add("GetToSend", str);
-                                                        await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                        await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                     }
                                                     break;
                                                 case ActionPipe.FreeKey:
@@ -818,7 +818,7 @@ namespace IxleZa
                                                     _cptNoSync = 0;
 
 
-                                                    await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                    await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
 
                                                     break;
                                                 case ActionPipe.Check:
@@ -831,7 +831,7 @@ namespace IxleZa
                                                     str = _authorization.OrderRead;
                                                     responseDictionnary.Add("OrderRead", str);
 
-                                                    await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                    await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
 
                                                     break;
                                                 case ActionPipe.DLL:
@@ -841,7 +841,7 @@ namespace IxleZa
                                                     if (_authorization.Library != null)
                                                     {
                                                         // En cas de connexion avec un client pipe, on écrit le résultat stocké
-                                                        await WriteMessageFromPipeAsync(_authorization.Library, server, cancellationToken);
+                                                        await WriteMessageToPipeAsync(_authorization.Library, server, cancellationToken);
                                                     }
                                                     else
                                                     {
@@ -859,7 +859,7 @@ namespace IxleZa
 
                                                     string logMessage = JsonConvert.SerializeObject(responseDictionnary);
 
-                                                    await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                    await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                     break;
                                                 case ActionPipe.WakeUp:
                                                     // on veut juste déclcher un contrôle de la licence 
@@ -922,7 +922,7 @@ namespace IxleZa
                                                         // On envoi un message réponse vide
                                                         str = "";
                                                         responseDictionnary.Add("JsonGetAPI", str);
-                                                        await WriteMessageFromPipeAsync(responseDictionnary, server, cancellationToken);
+                                                        await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                     }
 
                                                     break;

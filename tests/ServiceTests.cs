@@ -93,7 +93,7 @@ namespace Tests
             string text = new string('y', 3000);
             using (NamedPipeClientStream client = Connect(out NamedPipeServerStream server))
             {
-                await new TestService().WriteMessageFromPipeAsync(new Md_Response_Dictionnary { { "CheckStatus", "true" }, { "OrderRead", text } }, server, CancellationToken.None);
+                await new TestService().WriteMessageToPipeAsync(new Md_Response_Dictionnary { { "CheckStatus", "true" }, { "OrderRead", text } }, server, CancellationToken.None);
 
                 Md_Message_Dictionnary read = ReadAll(client, server);
 
