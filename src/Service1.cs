@@ -183,7 +183,7 @@ namespace IxleZa
         /// Le logiciel peut être demandé par différentes fonction : Démarrage du pilote au guichet - libération manuelle de licence - action de la tâche périodique
         /// </summary>
         /// <returns></returns>
-        public async Task AksUseBeforeFreeKey()
+        public async Task AskUseBeforeFreeKey()
         {
             if (_authorization.SoftwareDefine())
             {
