@@ -196,8 +196,6 @@ namespace IxleZa
                 { "SoftwareUse", _authorization.GetSoftwareUse()}
             };
 
-                // Sérialisation
-                string jsonString = JsonConvert.SerializeObject(jsonDictionary);
 
 
                 await Utils.AskServiceApi(jsonDictionary, _authorization);
@@ -397,8 +395,6 @@ namespace IxleZa
                 { "Authorization", _authorization.GetAuthorization() }
             };
 
-            // Sérialisation
-            string writeStr = JsonConvert.SerializeObject(jsonDictionary);
 
             // Envoi de la requète à l'API
             string responseBody = await Utils.AskServiceApi(jsonDictionary, _authorization);
@@ -412,8 +408,6 @@ namespace IxleZa
                     // Convertir le JSON en dictionnaire générique pour contourner les structures JSON non fixes
                     Md_Read_HTTPS_Dictionnary read_Response_Dictionary = new Md_Read_HTTPS_Dictionnary(responseBody);
 
-                    // code: excécution de ce message pour envoi pipe
-                    responseBody = JsonConvert.SerializeObject(read_Response_Dictionary);
 
 
                     // Accéder aux propriétés individuelles
@@ -496,8 +490,6 @@ namespace IxleZa
 
 
 
-            // Sérialisation
-            string writeStr = JsonConvert.SerializeObject(jsonDictionary);
 
             // Envoi de la requète à l'API
             string responseBody = await Utils.AskServiceApi(jsonDictionary, _authorization);
@@ -511,8 +503,6 @@ namespace IxleZa
                     // Convertir le JSON en dictionnaire générique pour contourner les structures JSON non fixes
                     Md_Read_HTTPS_Dictionnary read_Response_Dictionary = new Md_Read_HTTPS_Dictionnary(responseBody);
 
-                    // code: excécution de ce message 
-                    responseBody = JsonConvert.SerializeObject(read_Response_Dictionary);
 
 
 
@@ -570,8 +560,6 @@ namespace IxleZa
                             { "Toiture", Toiture },
                             { "Piece", Piece },
                         };
-                        // Changer le fichier d'auth
-                        responseBody = JsonConvert.SerializeObject(File_Dictionnary);
                         foreach (var kvp in File_Dictionnary)
                         {
                             string encName = CaesarCipher.Decrypt(kvp.Key, 5);
@@ -857,7 +845,6 @@ namespace IxleZa
                                                             {"Authorization", ""}
                                                         });
 
-                                                    string logMessage = JsonConvert.SerializeObject(responseDictionnary);
 
                                                     await WriteMessageToPipeAsync(responseDictionnary, server, cancellationToken);
                                                     break;
